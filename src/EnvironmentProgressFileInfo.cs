@@ -54,8 +54,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
                 //if the value isn't already set and the directory contains bpmexec, then set this property to this value
                 if (this.BPMDirectory == null && directory.IndexOf("bpmexec", StringComparison.InvariantCultureIgnoreCase) >= 0)
                 {
-                    // Files whose relative path starts with bo, proxy or db are left out of the
-                    // BPM scan.
+                    // Files inside the bo, proxy and db directories are left out of the BPM scan.
                     this.BPMDirectory = new ProgressDirectory(directory, new string[] { "bo", "proxy", "db" });
                 }
 

@@ -16,7 +16,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
         /// </summary>
         public string FullPath { get; set; }
         /// <summary>
-        /// Relative path prefixes whose files were skipped. They are compared against lower-cased
+        /// Relative directories whose files were skipped. They are compared against lower-cased
         /// paths, so they need to be lower case to match.
         /// </summary>
         public string[] IgnoredDirectories { get; set; }
@@ -98,16 +98,17 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
                 }
 
                 //get the relative path
-                string relativePath = ProgressFile.GetRelativePath(fileInfo.FullName, directoryPath);
+                string relativePath = ProgressFile.GetRelativePath(fileInfo.FullName, this.FullPath);
 
-                // The check is a plain prefix test, so "bo" also excludes a folder named "books".
+                // Only files inside an ignored directory are skipped, so "bo" does not exclude a
+                // folder named "books".
                 if (!DirectoryValid(ignoredDirectories, relativePath))
                 {
                     continue;
                 }
 
                 //add this file to the list
-                this.ProgressFiles.Add(new ProgressFile(fileInfo.FullName, directoryPath));
+                this.ProgressFiles.Add(new ProgressFile(fileInfo.FullName, this.FullPath));
             }
         }
 
@@ -119,11 +120,11 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
         /// <returns></returns>
         private static bool DirectoryValid(string[] ignoredDirectories, string relativePath)
         {
-            // Lower-cased so that the prefix test against the ignored list ignores case.
+            // Lower-cased so that the test against the ignored list ignores case.
             relativePath = relativePath.ToLower();
             
             //check to see if this directory is in the list of ignored directories
-            return ignoredDirectories.All(ignoredDirectory => !relativePath.StartsWith(ignoredDirectory));
+            return ignoredDirectories.All(ignoredDirectory => !relativePath.StartsWith(ignoredDirectory + Path.DirectorySeparatorChar));
         }
     }
 }

@@ -45,9 +45,9 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
         /// Gets or sets the procedure files called.
         /// </summary>
         /// <value>The procedure files called.</value>
-        public string[] ProcedureFilesCalled { get; private set; }
-        public string[] ProcedureFilesReferenced { get; private set; }
-        public UDField[] UDFields { get; private set; }
+        public string[] ProcedureFilesCalled { get; set; }
+        public string[] ProcedureFilesReferenced { get; set; }
+        public UDField[] UDFields { get; set; }
 
         /// <summary>
         /// True when the first character is control code 19. Such files are neither analysed nor
@@ -128,7 +128,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
         public static bool GetFirstProgressFileFromProPath(string proPath, string relativePathFileName, out string fullPathFileName)
         {
             //Some times the files are referenced with forward slashes, so compensate for that here.
-            relativePathFileName = relativePathFileName.Trim().Replace(@"/", @"\");
+            relativePathFileName = relativePathFileName.Trim().Replace('/', Path.DirectorySeparatorChar);
             // Stays empty when the method returns false.
             fullPathFileName = "";
             //Get all the directories in the PROPATH.
@@ -197,12 +197,10 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
         /// <returns></returns>
         public static string GetPathWithoutExtension(string filePath)
         {
-            // If a directory name contains a dot but the file name has none, this cuts inside the
-            // directory name.
             int indexOfExtensionDot = filePath.LastIndexOf(".");
 
-            //If the extension was found, then remove it.
-            if (indexOfExtensionDot > -1)
+            //If the extension was found in the file name itself, then remove it.
+            if (indexOfExtensionDot > filePath.LastIndexOfAny(new char[] { '/', '\\' }))
                 filePath = filePath.Substring(0, indexOfExtensionDot);
 
             return filePath;
@@ -247,9 +245,9 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
 
             for (int i = 0; i < procedureFilesCalled.Count; i++)
             {
-                // Keeps the text after the first quote, so "'util/calc.p')" becomes
-                // "util/calc.p')".
-                procedureFilesCalled[i] = (procedureFilesCalled[i].IndexOf("'", StringComparison.Ordinal) > -1) ? procedureFilesCalled[i].Substring(procedureFilesCalled[i].IndexOf("'", StringComparison.Ordinal) + 1) : procedureFilesCalled[i];
+                // Keeps the text between the quotes, so "VALUE('util/calc.p')" becomes
+                // "util/calc.p".
+                procedureFilesCalled[i] = (procedureFilesCalled[i].IndexOf("'", StringComparison.Ordinal) > -1) ? procedureFilesCalled[i].Split('\'')[1] : procedureFilesCalled[i];
             }
             
             this.ProcedureFilesCalled = procedureFilesCalled.Distinct(StringComparer.InvariantCultureIgnoreCase).ToArray();

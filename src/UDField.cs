@@ -7,8 +7,8 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
         public string ConstantName { get; set; }
 
         /// <summary>
-        /// Internal constructor, so instances are built only inside this assembly.
+        /// Parameterless constructor kept for XmlSerializer.
         /// </summary>
-        internal UDField() { }
+        public UDField() { }
     }
 }
