@@ -24,7 +24,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
             {
                 TableName = split[4],
                 BufferName = split[2],
-                DBTableName = split[4].StartsWith("tt") ? split[4].Substring(2) : split[4],
+                DBTableName = split[4].StartsWith("tt", StringComparison.InvariantCultureIgnoreCase) ? split[4].Substring(2) : split[4],
             }).ToArray();
         }
     }

@@ -221,7 +221,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
             this.Code = this.Code.Replace("\r", "").Replace("\n", Environment.NewLine);
 
             // finds the includes which would be surrounded by curly brackets { }
-            var procedureFilesReferenced = (from Match r in Regex.Matches(this.Code, @"\{((?!\&)\s*?.*?)*?\}") select r.Value.Substring(1).Trim()).ToList();
+            var procedureFilesReferenced = (from Match r in Regex.Matches(this.Code, @"\{(?!\&)[^}]*\}") select r.Value.Substring(1).Trim()).ToList();
 
             for (int i = 0; i < procedureFilesReferenced.Count; i++)
 			{
@@ -235,7 +235,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
 
 
             //finds run commands ignoring any remote commands using in
-            List<string> procedureFilesCalled = (from Match r in Regex.Matches(this.Code, @"(?im)run\s+?(?!.*?\s+in\s+).*?(\.p|\.r)(\s|'\))") select r.Value.Substring(r.Value.IndexOf("run", StringComparison.InvariantCultureIgnoreCase) + 4).Trim()).ToList();
+            List<string> procedureFilesCalled = (from Match r in Regex.Matches(this.Code, @"(?im)run\s+?(?!.*?\s+in\s+).*?(\.p|\.r)(\s|'\)|(?=\.(\s|$)))") select r.Value.Substring(r.Value.IndexOf("run", StringComparison.InvariantCultureIgnoreCase) + 4).Trim()).ToList();
             // This lambda only reassigns its own parameter, so the list is not changed. The loop
             // below does the trimming.
             procedureFilesCalled.ForEach(r => 
@@ -321,7 +321,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
             //this wont ever return repetitions
             var tableNameWithConstant = Regex.Matches(code, @"\w+[.]" + regexSearch).Cast<Match>().Select(f => f.Value.Split('.')).Where(f => f.Length == 2).Select(split => new
             {
-                TableName = split[0].StartsWith("tt") ? split[0].Substring(2) : split[0],
+                TableName = split[0].StartsWith("tt", StringComparison.InvariantCultureIgnoreCase) ? split[0].Substring(2) : split[0],
                 ColumnName = split[1]
             }).Distinct();
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Brironix.ERPAnalyser.ProgressFileInfo;
 using Xunit;
 
@@ -89,13 +90,18 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo.Tests
                 "define buffer b for Customer.\n" +
                 "RUN util/calc.p (INPUT 1).\n" +
                 "RUN VALUE('util/other.p').\n" +
-                "run remote.p on server in hServer.\n");
+                "run remote.p on server in hServer.\n" +
+                "RUN util/last.p.\n" +
+                "display \"{ an unclosed brace in a string literal\".\n");
 
-            var progressFile = new ProgressFile(file, root);
+            // An unclosed brace must not make the include search backtrack without end.
+            var analysis = Task.Run(() => new ProgressFile(file, root));
+            Assert.True(analysis.Wait(TimeSpan.FromSeconds(10)));
+            var progressFile = analysis.Result;
 
             Assert.Equal(new[] { "util/consts.i", "util/args.i" }, progressFile.ProcedureFilesReferenced);
-            Assert.Equal(new[] { "util/calc.p", "util/other.p" }, progressFile.ProcedureFilesCalled);
-            Assert.Equal(8, progressFile.LinesOfCode);
+            Assert.Equal(new[] { "util/calc.p", "util/other.p", "util/last.p" }, progressFile.ProcedureFilesCalled);
+            Assert.Equal(10, progressFile.LinesOfCode);
             Assert.Equal(1, progressFile.VariablesCount);
             Assert.Equal(1, progressFile.HandlesCount);
             Assert.Equal(1, progressFile.BuffersCount);
