@@ -430,7 +430,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
         public static string GetRelativePath(string fullPath, string folder)
         {
             // Uri needs absolute paths for both arguments, so relative input throws.
-            Uri folderUri = new Uri(fullPath);
+            Uri fullPathUri = new Uri(fullPath);
 
             // Without the trailing separator, MakeRelativeUri would treat the last folder as a
             // file and include its name in the result.
@@ -439,7 +439,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
 
             // Uri escapes spaces and similar characters, so they are unescaped and the slashes are
             // turned back into the platform separator.
-            return Uri.UnescapeDataString(new Uri(folder).MakeRelativeUri(folderUri).ToString().Replace('/', Path.DirectorySeparatorChar));
+            return Uri.UnescapeDataString(new Uri(folder).MakeRelativeUri(fullPathUri).ToString().Replace('/', Path.DirectorySeparatorChar));
 
         }
     }
