@@ -20,7 +20,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
             // Only matches that split into exactly five words are kept: define, buffer, name, for,
             // table. For example, "define buffer bOrd for ttOrder" gives buffer bOrd, table
             // ttOrder and DB table Order.
-            return Regex.Matches(code, @"define\s+buffer\s+[^\s]+\s+for\s+\w+", RegexOptions.IgnoreCase).Cast<Match>().Select(b => b.Value.Split(new String[] { " ", "\t" }, StringSplitOptions.RemoveEmptyEntries)).Where(split => split.Length == 5).Select(split => new ProgressBuffer
+            return Regex.Matches(code, @"define\s+buffer\s+[^\s]+\s+for\s+\w+", RegexOptions.IgnoreCase).Select(b => b.Value.Split(new String[] { " ", "\t" }, StringSplitOptions.RemoveEmptyEntries)).Where(split => split.Length == 5).Select(split => new ProgressBuffer
             {
                 TableName = split[4],
                 BufferName = split[2],

@@ -24,7 +24,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
         {
             // The name is the first word and the value is the second. Longer values keep only
             // their first word.
-            return Regex.Matches(code, @"&GLOBAL-DEFINE\s+[^\s]+\s+\w+", RegexOptions.Singleline | RegexOptions.IgnoreCase).Cast<Match>().Select(i => i.Value.Split(new String[] { " ", "\t" }, StringSplitOptions.RemoveEmptyEntries)).Where(split => split.Length > 2).Select(split => new ProgressConstant
+            return Regex.Matches(code, @"&GLOBAL-DEFINE\s+[^\s]+\s+\w+", RegexOptions.Singleline | RegexOptions.IgnoreCase).Select(i => i.Value.Split(new String[] { " ", "\t" }, StringSplitOptions.RemoveEmptyEntries)).Where(split => split.Length > 2).Select(split => new ProgressConstant
             {
                 ConstantName = split[1],
                 FieldName = split[2]

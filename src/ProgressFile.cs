@@ -319,7 +319,7 @@ namespace Brironix.ERPAnalyser.ProgressFileInfo
             //this query finds any matches on the code that look like TABLENAME.UD field or TABLENAME.{&UD_Field}
             //then returns a Combination of Strings representing the TABLENAME and the column
             //this wont ever return repetitions
-            var tableNameWithConstant = Regex.Matches(code, @"\w+[.]" + regexSearch).Cast<Match>().Select(f => f.Value.Split('.')).Where(f => f.Length == 2).Select(split => new
+            var tableNameWithConstant = Regex.Matches(code, @"\w+[.]" + regexSearch).Select(f => f.Value.Split('.')).Where(f => f.Length == 2).Select(split => new
             {
                 TableName = split[0].StartsWith("tt", StringComparison.InvariantCultureIgnoreCase) ? split[0].Substring(2) : split[0],
                 ColumnName = split[1]
